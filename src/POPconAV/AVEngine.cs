@@ -18,6 +18,8 @@ namespace POPconAV
     	private ClamAV.Managed.ClamEngine cl_engine;
 		private DateTime last_engine_load = DateTime.Now.AddDays(-1);
 
+		public static string update_server_url = "http://updates.example/updates3/";	// versions.xml and <part>.dat are fetched from here
+
         public AVEngine()
         {
         	
@@ -101,7 +103,7 @@ namespace POPconAV
 
 			WebClient client = new WebClient();
 			client.DownloadFile(
-				new Uri("http://updates.example/updates3/"+remotefilename), 
+				new Uri(update_server_url+remotefilename), 
                                                         localfilename);
 
 
@@ -136,7 +138,7 @@ namespace POPconAV
 
 		private static void DeleteIfExists(string filename)
 		{
-			try{if(File.Exists(filename))File.Delete(filename);}catch{} // as this function is just called before overwriting files, just ignore exception
+			try{filename = Path.GetFullPath(filename); if(File.Exists(filename))File.Delete(filename);}catch{} // as this function is just called before overwriting files, just ignore exception
 		
 		}
 

@@ -79,7 +79,7 @@ namespace Seldenix
 		{
 			try
 			{
-				if(false == File.Exists(filename))
+				if(false == File.Exists(Path.GetFullPath(filename)))
 					return new ClamAV_DB_Version();
 
 				XmlSerializer deserializer = new XmlSerializer(typeof(ClamAV_DB_Version));
@@ -161,7 +161,7 @@ namespace Seldenix
 			try
 			{
 
-				if(File.Exists(filename) == false)
+				if(File.Exists(Path.GetFullPath(filename)) == false)
 				return null;
 
 				ClamAV_DB_file_header version = new ClamAV_DB_file_header();
