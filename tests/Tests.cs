@@ -209,6 +209,18 @@ namespace POPconAV.Tests
 			engine.Load_Engine();
 			StringAssert.StartsWith("Test.b.txt", Scan(engine, "b.txt"));
 			Assert.AreEqual("clean", Scan(engine, "a.txt"));
+
+			// a part that can't be had, or that differs from its SHA256 in versions.xml, leaves the old one
+			string updates = Directory.CreateDirectory(Path.Combine(dir, "updates")).FullName;
+			ClamAV_DB_Version.Write_to_file(new ClamAV_DB_Version { DailyVersion = 3, DailySHA256 = "ab12" }, Path.Combine(updates, "versions.xml"));
+			AVEngine.update_server_url = new Uri(updates + "/").AbsoluteUri;
+			string daily = File.ReadAllText("av/daily.cld");
+			engine.Perform_DB_Updates();
+			Assert.AreEqual(daily, File.ReadAllText("av/daily.cld"));
+			MakeCld(Path.Combine(updates, "daily.cld.dat"), 3, "a.txt");
+			engine.Perform_DB_Updates();
+			Assert.AreEqual(daily, File.ReadAllText("av/daily.cld"));
+			Assert.IsFalse(File.Exists("av/daily.cld.new"));
 		}
 	}
 }

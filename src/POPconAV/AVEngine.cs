@@ -95,26 +95,31 @@ namespace POPconAV
       
 
 
-		private static void download_file(string remotefilename, string localfilename)
+		private static void download_file(string remotefilename, string localfilename, string sha256 = null)
 		{
 			LogWriter.debuglog("downloading file "+localfilename+" from "+remotefilename );
 
-			DeleteIfExists(localfilename);
-
-			WebClient client = new WebClient();
+			string newfilename = localfilename+".new";	// the old file is replaced only by a complete download that matches sha256
+			try{
+			using(WebClient client = new WebClient())
 			client.DownloadFile(
 				new Uri(update_server_url+remotefilename), 
-                                                        localfilename);
+                                                        newfilename);
+			if(sha256 != null && ClamAV_DB_Version.getLocalVersion(newfilename)?.SHA256 != sha256)
+				throw new Exception("downloaded file does not match its SHA256 in versions.xml");
 
+			DeleteIfExists(localfilename);
+			File.Move(Path.GetFullPath(newfilename), Path.GetFullPath(localfilename));
+			}finally{DeleteIfExists(newfilename);}
 
         }
 
 
-		private void Update_partdb(string partname, int version)
+		private void Update_partdb(string partname, int version, string sha256)
 		{
 			try{
 			download_file(partname+".dat", 
-				"av\\"+partname);
+				"av\\"+partname, sha256);
 			}catch{LogWriter.debuglog("downloading file failed!");}
 		}
 
@@ -189,7 +194,7 @@ namespace POPconAV
 			(currentversion.MainSHA256 != remoteversion.MainSHA256)
 			)
 			{
-			Update_partdb("main.cvd", remoteversion.MainVersion);
+			Update_partdb("main.cvd", remoteversion.MainVersion, remoteversion.MainSHA256);
 			}
 
 			if(
@@ -197,7 +202,7 @@ namespace POPconAV
 			(currentversion.DailySHA256 != remoteversion.DailySHA256)
 			)
 			{
-			Update_partdb("daily.cld", remoteversion.DailyVersion);
+			Update_partdb("daily.cld", remoteversion.DailyVersion, remoteversion.DailySHA256);
 			}
 
 			if(
@@ -205,7 +210,7 @@ namespace POPconAV
 			(currentversion.ByteccodeSHA256 != remoteversion.ByteccodeSHA256)
 			)
 			{
-			Update_partdb("bytecode.cld", remoteversion.BytecodeVersion);
+			Update_partdb("bytecode.cld", remoteversion.BytecodeVersion, remoteversion.ByteccodeSHA256);
 			}
 
 			}

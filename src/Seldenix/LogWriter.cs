@@ -31,7 +31,7 @@ namespace Seldenix
 				string logfile 	= ldir + debuglogfilename;
 				string backupfile 	= logfile + ".old";
 
-				if((System.DateTime.Now-debug_last_time_shortened).Hours < 1)
+				if((System.DateTime.Now-debug_last_time_shortened).TotalHours < 1)
 				{
 
 					// common case, just append
