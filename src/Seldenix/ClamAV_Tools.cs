@@ -68,9 +68,9 @@ namespace Seldenix
 			try
 			{
 				XmlSerializer serializer = new XmlSerializer(typeof(ClamAV_DB_Version));
-				TextWriter filereader = new StreamWriter(filename);
-				serializer.Serialize(filereader, vers);
-				filereader.Close();
+				TextWriter filewriter = new StreamWriter(filename);
+				serializer.Serialize(filewriter, vers);
+				filewriter.Close();
 			}
 			catch {}
 		}

@@ -60,10 +60,10 @@ namespace Seldenix
 					File.CreateText(logfile).Close();
 
 
-					int linesfrombackupkept = 0;
+					int linesinbackup = 0;
 					using(StreamReader s = new StreamReader(backupfile))
 					while(s.ReadLine() != null)
-						linesfrombackupkept++;
+						linesinbackup++;
 
 
 					using( var w = File.AppendText( logfile ))
@@ -74,7 +74,7 @@ namespace Seldenix
 							string read_line;
 							while((read_line =s.ReadLine()) != null)
 							{
-								if(count>(linesfrombackupkept-numlinestokeep))	w.WriteLine(read_line);
+								if(count>(linesinbackup-numlinestokeep))	w.WriteLine(read_line);
 								count++;
 							}
 						s.Close();
