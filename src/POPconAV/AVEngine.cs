@@ -150,7 +150,7 @@ namespace POPconAV
 		public bool Check_for_DB_Updates()
 		{
 			try{
-			LogWriter.debuglog("Check_for_DB_Updates "+Directory.GetCurrentDirectory().ToString());
+			LogWriter.debuglog("Check_for_DB_Updates "+Directory.GetCurrentDirectory());
 			Directory.CreateDirectory("av");
 				 
 			// download current version from update server

@@ -87,8 +87,7 @@ namespace Seldenix
 				using (TextReader filereader = new StreamReader(filename))
 				using (XmlReader xmlreader = XmlReader.Create(filereader, settings))
 				{
-					ClamAV_DB_Version vers = (ClamAV_DB_Version) deserializer.Deserialize(xmlreader);
-					return vers;
+					return (ClamAV_DB_Version) deserializer.Deserialize(xmlreader);
 				}
 			}
 			catch{}
@@ -97,13 +96,11 @@ namespace Seldenix
 		}
 		public static DateTime ClamAVDate_to_DateTime(string clamavdate)
 {
-	DateTime Date;
-	Date = new DateTime();
+	DateTime Date = new DateTime();
 	try
 	{
 		// clamav syntax does not fit to .net, so first we need to combine +0100 to +01:00
 		string adjusted_clamavtimezone = clamavdate.Substring(0, clamavdate.Length - 2) + ":" + clamavdate.Substring(clamavdate.Length - 2);
-		Date = new DateTime();
 		
 		DateTime.TryParseExact(adjusted_clamavtimezone, "d MMM yyyy H-m zzz", new System.Globalization.CultureInfo("en-US"), System.Globalization.DateTimeStyles.None, out Date );
 	}
@@ -124,10 +121,7 @@ namespace Seldenix
 
 			string localdbfolder	= (foldername + "\\").Replace("\\\\", "\\");
 
-			ClamAV_DB_file_header version_info;
-			version_info = null;
-
-			version_info = getLocalVersion(localdbfolder + "daily.cld");
+			ClamAV_DB_file_header version_info = getLocalVersion(localdbfolder + "daily.cld");
 			if(version_info != null)
 			{
 				localdb.DailyVersion = version_info.version;
